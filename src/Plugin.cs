@@ -53,6 +53,13 @@ public class Plugin : BasePlugin
     // Gates verbose diagnostics in the BepInEx log.
     public static bool VerboseDiagnostics { get; private set; }
 
+    /// <summary>Open the panel with the hotkey even if another mod keeps a fullscreen menu open.</summary>
+    public static bool IgnoreVanillaMenuState { get; private set; }
+
+    internal static string KeyTogglePanel { get; private set; } = "x";
+    internal static string KeyAdminAuth { get; private set; } = "numpad5";
+    internal static string KeyAdminRemove { get; private set; } = "numpad9";
+
     internal static Harmony Harmony;
 
     // HUD button position: config value, falling back to the default position.
@@ -98,6 +105,14 @@ public class Plugin : BasePlugin
         // Read once at load, so changing this cfg value takes effect only after the next load.
         VerboseDiagnostics = Config.Bind( "Diagnostics", "Verbose", false,
             "Verbose diagnostics in BepInEx log (input counters, key traces, chat samples)." ).Value;
+        IgnoreVanillaMenuState = Config.Bind( "UIOptions", "IgnoreVanillaMenuState", false,
+            "Open the panel with the hotkey even if another mod keeps a fullscreen menu open." ).Value;
+        KeyTogglePanel = Config.Bind( "Keybinds", "TogglePanel", "x",
+            "Key that opens the ShopUI panel (x, f5, numpad5, digit5...)." ).Value;
+        KeyAdminAuth = Config.Bind( "Keybinds", "AdminAuth", "numpad5",
+            "Key that requests admin rights, like the console command adminauth." ).Value;
+        KeyAdminRemove = Config.Bind( "Keybinds", "AdminRemove", "numpad9",
+            "Key that removes admin rights." ).Value;
 
         // Patch only types that actually declare [HarmonyPatch].
         foreach( var type in System.Reflection.Assembly.GetExecutingAssembly().GetTypes() )

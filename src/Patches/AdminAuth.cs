@@ -17,6 +17,8 @@ namespace ShopUI.Client.Patches;
 internal static class AdminAuth
 {
     private static bool? _granted;
+    private static bool _awaitingSync;
+    private static bool _awaitingOpen;
     public static bool Granted => _granted == true;
     public static bool Denied => _granted == false;
 
@@ -73,7 +75,8 @@ internal static class AdminAuth
     }
 
     // The panel opens only once admin rights have been granted.
-    // Returns true when the panel should open now.
+    // Returns true when the panel should open now. While rights are not granted, the server is
+    // asked to confirm them, and the open follows in OnAdminAuthResult.
     public static bool RequestOpen()
     {
         if (Granted)
@@ -82,13 +85,59 @@ internal static class AdminAuth
             return true;
         }
 
-        Plugin.LogInstance.LogInfo("[ShopUI] panel open skipped: admin rights not granted");
+        _awaitingOpen = true;
+        BridgeClient.Send(new Payload { Type = "adminauth" });
+        Plugin.LogInstance.LogInfo("[ShopUI] admin auth requested before opening the panel");
         return false;
+    }
+
+    /// <summary>
+    /// Ask the server to confirm admin rights, waiting for the result into _granted.
+    /// </summary>
+    public static void SendAdminAuth()
+    {
+        _awaitingSync = true;
+        BridgeClient.Send(new Payload { Type = "adminauth" });
+        Plugin.LogInstance.LogInfo("[ShopUI] admin auth requested");
+    }
+
+    public static void OnAdminAuthResult(bool granted)
+    {
+        // Each result overwrites the last one, and a single result serves both a pending sync and
+        // a pending open.
+        _granted = granted;
+
+        if (_awaitingSync)
+        {
+            _awaitingSync = false;
+            if (granted)
+            {
+                BridgeClient.Send(new Payload { Type = "sync" });
+                Plugin.LogInstance.LogInfo("[ShopUI] state requested after admin auth");
+            }
+        }
+
+        if (_awaitingOpen)
+        {
+            _awaitingOpen = false;
+            if (granted)
+                BridgeClient.SendOpen();
+            else
+                Plugin.LogInstance.LogInfo("[ShopUI] open skipped: admin rights denied");
+        }
+    }
+
+    public static void SendDeauthAdmin()
+    {
+        BridgeClient.Send(new Payload { Type = "deauthadmin" });
+        Plugin.LogInstance.LogInfo("[ShopUI] admin removal requested");
     }
 
     // Drop the cached answer and start over.
     public static void Reset()
     {
+        _awaitingSync = false;
+        _awaitingOpen = false;
         _granted = null;
         _joined = false;
         _joinedAt = 0f;

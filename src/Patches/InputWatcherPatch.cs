@@ -37,6 +37,8 @@ namespace ShopUI.Client.Patches
             NamePlates.Tick();
             NamePlates.RequestStatePeriodically();
             ClickService.Tick();
+            HudButton.Tick();
+            GameInputSuppressor.Tick();
             ShopUIWindow.TickDrag();
             ShopUIWindow.TickBlocker();
             ItemPicker.TickDrag();

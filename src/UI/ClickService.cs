@@ -125,6 +125,8 @@ internal static class ClickService
             _nextHoverCheck = now + 0.08f;
             _hover = HitTest( pos );
         }
+
+        Paint();
     }
 
     private static Target HitTest( Vector2 position )

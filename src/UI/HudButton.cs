@@ -272,13 +272,14 @@ namespace ShopUI.Client.UI
             if (viewport == null)
                 return position;
             Rect rect = viewport.rect;
-            // The position is the lower-left corner, so only the upper bounds subtract the size.
-            // Mathf.Max keeps the range valid when the parent is smaller than the button; for
-            // example, a parent spanning x 0–1920 allows x from 0 to 1752.
-            float maxX = Mathf.Max(rect.xMin, rect.xMax - Width);
-            float maxY = Mathf.Max(rect.yMin, rect.yMax - Height);
-            position.x = Mathf.Clamp(position.x, rect.xMin, maxX);
-            position.y = Mathf.Clamp(position.y, rect.yMin, maxY);
+            // The position is the button's lower-left corner, measured from the parent's
+            // lower-left corner where the button is anchored, so only the upper bounds subtract
+            // the size. Mathf.Max keeps the range valid when the parent is smaller than the
+            // button; for example, a parent 1920 wide allows x from 0 to 1752.
+            float maxX = Mathf.Max(0f, rect.width - Width);
+            float maxY = Mathf.Max(0f, rect.height - Height);
+            position.x = Mathf.Clamp(position.x, 0f, maxX);
+            position.y = Mathf.Clamp(position.y, 0f, maxY);
             return position;
         }
     }

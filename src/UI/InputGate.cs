@@ -44,6 +44,29 @@ namespace ShopUI.Client.UI
         }
 
         /// <summary>
+        /// True at most once per input update for the chosen gate. When the counter reads 0, the
+        /// frame's unscaled time stands in for it.
+        /// </summary>
+        private static bool ShouldProcess(bool useB)
+        {
+            System.UInt32 count = Count();
+            if (count == 0)
+            {
+                float now = Time.unscaledTime;
+                ref float lastTime = ref useB ? ref _lastTimeB : ref _lastTimeA;
+                if (now == lastTime)
+                    return false;
+                lastTime = now;
+                return true;
+            }
+            ref System.UInt32 last = ref useB ? ref _lastUpdateCountB : ref _lastUpdateCountA;
+            if (count == last)
+                return false;
+            last = count;
+            return true;
+        }
+
+        /// <summary>
         /// Current Input System update stamp. Zero means the counter is unavailable this frame.
         /// </summary>
         private static System.UInt32 Count()

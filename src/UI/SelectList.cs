@@ -12,6 +12,7 @@ internal static class SelectList
     private static GameObject? _panel;
     private static GameObject? _list;
     private static GameObject? _dragHandle;
+    private static LabelRef? _title;
     private static Action<int>? _callback;
 
     public static bool IsOpen => _panel != null && _panel.activeSelf;
@@ -65,16 +66,16 @@ internal static class SelectList
         UiHelpers.PlaceOverWindow(rect);
 
         GameObject outer = Widgets.CreateVerticalGroup(content, "SelectListBody",
-            pad: new Vector4(10f, 10f, 10f, 10f), color: new Color(0.09f, 0.05f, 0.16f, 0.94f));
+            padding: new Vector4(10f, 10f, 10f, 10f), background: new Color(0.09f, 0.05f, 0.16f, 0.94f));
         Widgets.SetLayoutElement(outer, preferredWidth: 500f, preferredHeight: 400f,
             flexibleWidth: 1f, flexibleHeight: 1f);
         UiHelpers.ThemedCard(outer);
 
-        GameObject header = UiHelpers.Row(outer, "SelectListHeader", height: 30f, spacing: 8);
+        GameObject header = UiHelpers.Row(outer, "SelectListHeader", height: 30, spacing: 8);
         UiHelpers.ThemedHeader(header);
-        TextMeshProUGUI title = UiHelpers.Label(header, "SelectListTitle", "Выберите",
-            minWidth: 0f, flexibleWidth: 1f, fontSize: 15f, alignment: TextAlignmentOptions.MidlineLeft);
-        UiHelpers.MakeDragHandle(title, out _dragHandle);
+        _title = UiHelpers.Label(header, "SelectListTitle", "Выберите",
+            width: 0, flexibleWidth: 1, fontSize: 15, alignment: TextAlignmentOptions.MidlineLeft);
+        UiHelpers.MakeDragHandle(_title, out _dragHandle);
 
         GameObject scroll = Widgets.CreateScrollView(outer, "SelectListScroll", out _list, out Scrollbar _);
         Widgets.SetLayoutElement(scroll, preferredHeight: 320f, flexibleWidth: 1f, flexibleHeight: 1f);
@@ -93,14 +94,7 @@ internal static class SelectList
             if (child != null) UnityEngine.Object.DestroyImmediate(child);
         }
 
-        GameObject? header = _list.transform.parent != null
-            ? _list.transform.parent.Find("SelectListHeader")?.gameObject
-            : null;
-        if (header != null)
-        {
-            TextMeshProUGUI? label = header.GetComponentInChildren<TextMeshProUGUI>();
-            if (label != null) label!.text = title;
-        }
+        if (_title != null) _title.TextMesh.text = title;
 
         // Null items leave an empty list, but the pop-up still opens.
         if (items == null) return;
@@ -110,7 +104,7 @@ internal static class SelectList
             // The copy gives each click handler its own index, since a lambda capturing the loop
             // variable would see its final value.
             int index = i;
-            ButtonRef button = UiHelpers.Button(_list!, "SelectItem_" + i, items[i], width: 480f);
+            ButtonRef button = UiHelpers.Button(_list!, "SelectItem_" + i, items[i], width: 480);
             // An out-of-range selectedIndex highlights nothing.
             if (index == selectedIndex) UiHelpers.ThemedSelected(button);
             else UiHelpers.ThemedButton(button);

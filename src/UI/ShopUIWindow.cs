@@ -162,7 +162,7 @@ public static class ShopUIWindow
         var rt = _panel.GetComponent<RectTransform>();
         var parent = _panel.transform.parent as RectTransform;
         // The title label is the drag handle. Without it the handle argument is null.
-        DragService.Tick(rt, _dragHandle != null ? _dragHandle.transform : null, ClampPosition, nudge: null, parent: parent);
+        DragService.Tick(rt, _dragHandle != null ? _dragHandle.transform : null, ClampPosition, null, parent);
     }
 
     /// <summary>
@@ -240,6 +240,17 @@ public static class ShopUIWindow
         _blocker.SetActive(want);
     }
 
+    // The one ShopUI canvas, shared by the HUD button and the window; created on first use.
+    internal static GameObject EnsureCanvasRoot()
+    {
+        if (_ui == null)
+        {
+            _ui = Widgets.CreateCanvas("ShopUI.Canvas");
+        }
+
+        return _ui;
+    }
+
     private static void EnsureCreated()
     {
         if (_panel != null)
@@ -247,7 +258,7 @@ public static class ShopUIWindow
             return;
         }
 
-        _ui = Widgets.CreateCanvas("ShopUI.Canvas");
+        EnsureCanvasRoot();
 
         // Nearly invisible full-screen overlay below the window that catches clicks outside it.
         _blocker = Widgets.CreateUIObject("ShopUI.Blocker", _ui, Vector2.zero);
