@@ -27,6 +27,10 @@ public abstract class PluginTest : IDisposable
         Console.SetOut(_log);
         Paths.ConfigPath = ConfigDir;
         Game.Start();
+        // One long frame, so the plug-in's timers from an earlier test (its grace windows and
+        // request intervals) have run out.
+        Engine.BeginFrame(60f);
+        Engine.EndFrame();
     }
 
     protected string Log => _log.ToString();
