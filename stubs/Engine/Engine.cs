@@ -215,7 +215,7 @@ public static class Engine
                 yield return inner;
     }
 
-    private static GameObject PointerHit() => PointerTarget && PointerTarget.activeInHierarchy ? PointerTarget : null;
+    internal static GameObject PointerHit() => PointerTarget && PointerTarget.activeInHierarchy ? PointerTarget : null;
 
     private static TMP_InputField FocusedField()
     {

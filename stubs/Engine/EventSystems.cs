@@ -55,8 +55,8 @@ public class EventSystem : UIBehaviour
     public void RaycastAll(PointerEventData eventData, Il2CppSystem.Collections.Generic.List<RaycastResult> raycastResults)
     {
         raycastResults.Clear();
-        var target = Engine.PointerTarget;
-        if (target && target.activeInHierarchy) raycastResults.Add(new RaycastResult { gameObject = target });
+        var target = Engine.PointerHit();
+        if (target is not null) raycastResults.Add(new RaycastResult { gameObject = target });
     }
 }
 

@@ -164,15 +164,13 @@ public static class Game
     // Points at the object, then waits long enough for hover to be noticed.
     public static void Hover(GameObject target)
     {
-        Engine.PointerTarget = target;
-        Engine.MoveMouse(Engine.ScreenCenter(target.GetComponent<RectTransform>()));
+        PointAt(target);
         Frames(6);
     }
 
     public static void Click(GameObject target)
     {
-        Engine.PointerTarget = target;
-        Engine.MoveMouse(Engine.ScreenCenter(target.GetComponent<RectTransform>()));
+        PointAt(target);
         Frame();
         Engine.SetMouseButton(true);
         Frame();
@@ -183,9 +181,7 @@ public static class Game
     // Presses on the object and moves the mouse by delta over a few frames, holding the object.
     public static void Drag(GameObject target, Vector2 delta, int steps = 5)
     {
-        Engine.PointerTarget = target;
-        Vector2 start = Engine.ScreenCenter(target.GetComponent<RectTransform>());
-        Engine.MoveMouse(start);
+        Vector2 start = PointAt(target);
         Frame();
         Engine.SetMouseButton(true);
         Frame();
@@ -200,10 +196,18 @@ public static class Game
 
     public static void Wheel(GameObject target, float delta)
     {
-        Engine.PointerTarget = target;
-        Engine.MoveMouse(Engine.ScreenCenter(target.GetComponent<RectTransform>()));
+        PointAt(target);
         Engine.Wheel(delta);
         Frame();
+    }
+
+    // The pointer goes over the object's centre; returns that screen point.
+    private static Vector2 PointAt(GameObject target)
+    {
+        Engine.PointerTarget = target;
+        Vector2 center = Engine.ScreenCenter(target.GetComponent<RectTransform>());
+        Engine.MoveMouse(center);
+        return center;
     }
 
     // Clicks into the field, then types one character a frame, pressing its key where the
