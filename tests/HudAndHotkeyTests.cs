@@ -63,7 +63,6 @@ public class HudAndHotkeyTests : PluginTest
         Assert.Equal("xx", Find("NameInput").GetComponent<TMP_InputField>().text);
 
         Game.Key("enter");
-        Game.Click(Find("Title"));
         OpenWindow();
         Assert.False(ShopUIWindow.IsOpen);
     }

@@ -370,9 +370,10 @@ namespace ShopUI.Client.UI
             // The pending slot is cleared before ClearFocus, so a release runs at most once. A
             // later request replaces an earlier one that was never handled.
             _pendingFocusRelease = null;
-            // This only deselects if the field still holds focus. If the user has already clicked
-            // into another field, that selection is left alone.
-            if (field.isFocused) ClearFocus();
+            // This only deselects if the field is still the event system's selected object. If the
+            // user has already clicked into another field, that selection is left alone.
+            var es = EventSystem.current;
+            if (es != null && es.currentSelectedGameObject == field.gameObject) ClearFocus();
         }
 
         public static bool WasEscapePressed()
@@ -493,8 +494,8 @@ namespace ShopUI.Client.UI
 
                     // Focus is released on the next Tick rather than here, so the event-system
                     // selection is not changed while this field is still dispatching its own end
-                    // of edit.
-                    if (input.isFocused) RequestFocusRelease(input);
+                    // of edit. The edit has already ended, so the field is no longer focused.
+                    RequestFocusRelease(input);
                 }
                 catch (Exception ex)
                 {
