@@ -148,8 +148,6 @@ public static class Engine
 
     // ---------------------------------------------------------------- scene
 
-    public static IReadOnlyList<GameObject> Roots => roots.ConvertAll(t => t.gameObject);
-
     /// <summary>Active objects with exactly this name, depth-first in root then sibling order.</summary>
     public static List<GameObject> FindActive(string name)
     {

@@ -95,22 +95,15 @@ namespace UnityEngine.InputSystem
         public KeyControl vKey => _keys["v"]; public KeyControl wKey => _keys["w"]; public KeyControl xKey => _keys["x"];
         public KeyControl yKey => _keys["y"]; public KeyControl zKey => _keys["z"];
 
-        public KeyControl digit0Key => _keys["digit0"]; public KeyControl digit1Key => _keys["digit1"];
-        public KeyControl digit2Key => _keys["digit2"]; public KeyControl digit3Key => _keys["digit3"];
-        public KeyControl digit4Key => _keys["digit4"]; public KeyControl digit5Key => _keys["digit5"];
-        public KeyControl digit6Key => _keys["digit6"]; public KeyControl digit7Key => _keys["digit7"];
-        public KeyControl digit8Key => _keys["digit8"]; public KeyControl digit9Key => _keys["digit9"];
+        public KeyControl digit0Key => _keys["digit0"]; public KeyControl digit1Key => _keys["digit1"]; public KeyControl digit3Key => _keys["digit3"];
+        public KeyControl digit5Key => _keys["digit5"]; public KeyControl digit7Key => _keys["digit7"]; public KeyControl digit9Key => _keys["digit9"];
 
-        public KeyControl numpad0Key => _keys["numpad0"]; public KeyControl numpad1Key => _keys["numpad1"];
-        public KeyControl numpad2Key => _keys["numpad2"]; public KeyControl numpad3Key => _keys["numpad3"];
-        public KeyControl numpad4Key => _keys["numpad4"]; public KeyControl numpad5Key => _keys["numpad5"];
-        public KeyControl numpad6Key => _keys["numpad6"]; public KeyControl numpad7Key => _keys["numpad7"];
-        public KeyControl numpad8Key => _keys["numpad8"]; public KeyControl numpad9Key => _keys["numpad9"];
+        public KeyControl numpad0Key => _keys["numpad0"]; public KeyControl numpad1Key => _keys["numpad1"]; public KeyControl numpad3Key => _keys["numpad3"];
+        public KeyControl numpad5Key => _keys["numpad5"]; public KeyControl numpad7Key => _keys["numpad7"]; public KeyControl numpad9Key => _keys["numpad9"];
 
-        public KeyControl f1Key => _keys["f1"]; public KeyControl f2Key => _keys["f2"]; public KeyControl f3Key => _keys["f3"];
-        public KeyControl f4Key => _keys["f4"]; public KeyControl f5Key => _keys["f5"]; public KeyControl f6Key => _keys["f6"];
-        public KeyControl f7Key => _keys["f7"]; public KeyControl f8Key => _keys["f8"]; public KeyControl f9Key => _keys["f9"];
-        public KeyControl f10Key => _keys["f10"]; public KeyControl f11Key => _keys["f11"]; public KeyControl f12Key => _keys["f12"];
+        public KeyControl f2Key => _keys["f2"]; public KeyControl f3Key => _keys["f3"]; public KeyControl f5Key => _keys["f5"];
+        public KeyControl f6Key => _keys["f6"]; public KeyControl f8Key => _keys["f8"]; public KeyControl f9Key => _keys["f9"];
+        public KeyControl f11Key => _keys["f11"]; public KeyControl f12Key => _keys["f12"];
     }
 
     public class Mouse

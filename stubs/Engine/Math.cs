@@ -109,7 +109,6 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
     public static Color white => new(1f, 1f, 1f, 1f);
-    public static Color black => new(0f, 0f, 0f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
 
     // Hue, saturation and value, each in 0..1 (hue 0 = red).
@@ -221,5 +220,3 @@ public enum FilterMode { Point, Bilinear, Trilinear }
 public enum TextureWrapMode { Repeat, Clamp }
 
 public enum SpriteMeshType { FullRect, Tight }
-
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }

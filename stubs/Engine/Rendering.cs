@@ -24,7 +24,6 @@ public class Canvas : Behaviour
     public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
     public Camera worldCamera { get; set; }
     public int sortingOrder { get; set; }
-    public bool overrideSorting { get; set; }
 
     internal override bool RequiresRectTransform => true;
 }

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.UI (Graphic, Image, Selectable, Button, Toggle, layout, scroll and mask components): component state only, no drawing or layout.
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI;
@@ -47,31 +46,14 @@ public class Selectable : UIBehaviour
     public Graphic targetGraphic { get; set; }
 }
 
-public class Button : Selectable
-{
-    public UnityEvent onClick { get; } = new();
-}
+public class Button : Selectable { }
 
 public class Toggle : Selectable
 {
-    private bool _isOn;
-
     public Graphic graphic { get; set; }
-    public UnityEvent<bool> onValueChanged { get; } = new();
+    public bool isOn { get; private set; }
 
-    /// <summary>A change fires onValueChanged.</summary>
-    public bool isOn
-    {
-        get => _isOn;
-        set
-        {
-            if (_isOn == value) return;
-            _isOn = value;
-            onValueChanged.Invoke(value);
-        }
-    }
-
-    public void SetIsOnWithoutNotify(bool value) => _isOn = value;
+    public void SetIsOnWithoutNotify(bool value) => isOn = value;
 }
 
 public class LayoutElement : UIBehaviour
@@ -99,7 +81,6 @@ public class RectOffset
 public abstract class LayoutGroup : UIBehaviour
 {
     public RectOffset padding { get; set; } = new();
-    public TextAnchor childAlignment { get; set; }
 }
 
 public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -119,7 +100,6 @@ public class ContentSizeFitter : UIBehaviour
 {
     public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-    public FitMode horizontalFit { get; set; }
     public FitMode verticalFit { get; set; }
 }
 
@@ -149,10 +129,5 @@ public class Scrollbar : Selectable
 }
 
 public class RectMask2D : UIBehaviour { }
-
-public class Mask : UIBehaviour
-{
-    public bool showMaskGraphic { get; set; } = true;
-}
 
 public class GraphicRaycaster : UIBehaviour { }
