@@ -11,7 +11,7 @@ namespace ShopUI.Tests;
 public class InputGuardTests : PluginTest
 {
     private static InputAction Action(string name) =>
-        Game.DefaultWorld.GetExistingSystemManaged<InputActionSystem>()._LoadedInputActions.actionMaps[0].m_Actions.Single(a => a.name == name);
+        Game.World.GetExistingSystemManaged<InputActionSystem>()._LoadedInputActions.actionMaps[0].m_Actions.Single(a => a.name == name);
 
     [Fact]
     public void Game_input_is_held_back_while_the_window_is_open_and_for_a_moment_after()
@@ -19,7 +19,7 @@ public class InputGuardTests : PluginTest
         JoinAsAdmin();
         Game.Key("q");
         Assert.Contains("[game] ability cast: Q", Log);
-        var input = Game.DefaultWorld.GetExistingSystemManaged<InputActionSystem>();
+        var input = Game.World.GetExistingSystemManaged<InputActionSystem>();
         Engine.SetKey("f", true);
         Game.Frame();
         Assert.Equal(1, input._InputsPressed.Length);
@@ -50,6 +50,17 @@ public class InputGuardTests : PluginTest
         Game.Wait(0.4f);
         Game.Key("q");
         Assert.Equal(casts + 1, CountOf("ability cast"));
+
+        // A new client world's menu actions and input are held back as well.
+        Game.Leave();
+        Game.Join();
+        Game.Frames(4);
+        OpenWindow();
+        Assert.False(Action("MapMenu").enabled);
+        Engine.SetKey("f", true);
+        Game.Frame();
+        Assert.Equal(0, Game.World.GetExistingSystemManaged<InputActionSystem>()._InputsPressed.Length);
+        Engine.SetKey("f", false);
     }
 
     [Fact]

@@ -15,14 +15,14 @@ internal static class GameInputState
 
     /// <summary>
     /// Clears the game's pressed and down input buffers so key presses queued this frame never
-    /// reach the game. The system is cached once found, and lookup is retried on each call until
-    /// then.
+    /// reach the game. The system is cached once found and looked up again when its world is gone,
+    /// and lookup is retried on each call until found.
     /// </summary>
     public static void Flush()
     {
         try
         {
-            if (_actions == null)
+            if (_actions == null || _actions.World?.IsCreated != true)
             {
                 if (!Core.Initialized)
                     return;

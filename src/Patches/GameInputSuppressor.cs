@@ -48,10 +48,11 @@ internal static class GameInputSuppressor
     {
         try
         {
-            if (_system == null)
+            if (_system == null || _system.World?.IsCreated != true)
             {
                 _system = FindSystem();
-                // With no system yet this does nothing; the next tick tries again.
+                // A system whose world is gone is looked up again. With no system yet this does
+                // nothing; the next tick tries again.
                 if (_system == null) return;
             }
 

@@ -20,8 +20,8 @@ internal static class InputActionObserver
         try
         {
             // Tick never looks up the system itself. It does nothing until ListActions or
-            // ListMenuActions has found it.
-            if (_system == null) return;
+            // ListMenuActions has found it, or found it again once its world is gone.
+            if (_system == null || _system.World?.IsCreated != true) return;
 
             if (_system._PerformedInputActions != null && _system._PerformedInputActions.Count > 0)
             {
@@ -51,7 +51,7 @@ internal static class InputActionObserver
 
         try
         {
-            if (_system == null)
+            if (_system == null || _system.World?.IsCreated != true)
             {
                 _system = FindSystem();
                 if (_system == null) return;
@@ -88,7 +88,7 @@ internal static class InputActionObserver
     {
         try
         {
-            if (_system == null)
+            if (_system == null || _system.World?.IsCreated != true)
             {
                 _system = FindSystem();
                 if (_system == null) return;

@@ -25,23 +25,16 @@ public static class Game
     private static readonly List<(int Guid, string Name, bool Trader)> _prefabs = new();
     private static Entity _character;
 
-    // Created once: it holds the game's input system and lives as long as the game.
-    public static World DefaultWorld { get; private set; }
     public static World World { get; private set; }
     public static ShopServer Server { get; private set; } = new();
     public static string UserName { get; set; } = "Player";
 
-    // The screen as the game starts it: an event system and the main camera, the default world,
-    // and no client world yet.
+    // The screen as the game starts it: an event system and the main camera, and no client world
+    // yet.
     public static void Start()
     {
         if (World != null) Leave();
         Engine.Reset();
-        if (DefaultWorld == null)
-        {
-            DefaultWorld = new World("Default World");
-            DefaultWorld.CreateSystemManaged<InputActionSystem>();
-        }
         _prefabs.Clear();
         Server = new ShopServer();
         new GameObject("EventSystem").AddComponent<EventSystem>();
@@ -53,6 +46,7 @@ public static class Game
     {
         if (World != null) Leave();
         World = new World("Client_0");
+        World.CreateSystemManaged<InputActionSystem>();
         var gameData = World.CreateSystemManaged<GameDataManager>();
         World.CreateSystemManaged<PrefabCollectionSystem>();
         World.CreateSystemManaged<OpenHUDMenuSystem>();
@@ -83,7 +77,6 @@ public static class Game
     public static void Frame()
     {
         Engine.BeginFrame(FrameTime);
-        DefaultWorld.Update();
         if (World != null && World.IsCreated)
         {
             World.Update();

@@ -103,7 +103,7 @@ namespace ProjectM
                 }
         }
 
-        // The game keeps its input system in the default world, which outlives the client world.
+        // The game keeps its input system in the client world.
         internal static InputActionSystem Find()
         {
             foreach (var world in World.All)
