@@ -89,12 +89,12 @@ public class InputGuardTests : PluginTest
     {
         Load();
         Game.Frame();
-        Assert.True(InputGate.ShouldProcessA());
-        Assert.False(InputGate.ShouldProcessA());
-        Assert.True(InputGate.ShouldProcessB());
-        Assert.False(InputGate.ShouldProcessB());
+        Assert.True(InputGate.ShouldProcessKeybinds());
+        Assert.False(InputGate.ShouldProcessKeybinds());
+        Assert.True(InputGate.ShouldProcessWatchers());
+        Assert.False(InputGate.ShouldProcessWatchers());
         Game.Frame();
-        Assert.True(InputGate.ShouldProcessA());
+        Assert.True(InputGate.ShouldProcessKeybinds());
     }
 
     private int CountOf(string text) => Log.Split('\n').Count(l => l.Contains(text));

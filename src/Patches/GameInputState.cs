@@ -10,7 +10,7 @@ namespace ShopUI.Client.Patches;
 internal static class GameInputState
 {
     private static InputActionSystem _actions;
-    private static int _flushFailures, _frames;
+    private static int _flushFailures, _lookupMisses;
     private static bool _printed;
 
     /// <summary>
@@ -32,8 +32,8 @@ internal static class GameInputState
                 {
                     // Logs only every 300th miss (the 300th, 600th and so on) so a missing system
                     // doesn't log every frame.
-                    _frames++;
-                    if (_frames % 300 == 0)
+                    _lookupMisses++;
+                    if (_lookupMisses % 300 == 0)
                         Plugin.LogInstance.LogInfo("[ShopUI] input flush: InputActionSystem not found in client world");
                     return;
                 }

@@ -128,8 +128,8 @@ namespace ShopUI.Client.Patches
                     var name = type.Name;
                     // For example, "MenuInputSystem`1" becomes "MenuInputSystem" before the
                     // lookup.
-                    int gi = name.IndexOf('`');
-                    if (gi >= 0) name = name.Substring(0, gi);
+                    int backtick = name.IndexOf('`');
+                    if (backtick >= 0) name = name.Substring(0, backtick);
                     if (System.Array.IndexOf(MenuSystemNames, name) >= 0)
                     {
                         Add(targets, type, "OnUpdate");

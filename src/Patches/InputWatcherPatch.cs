@@ -20,7 +20,7 @@ namespace ShopUI.Client.Patches
         static void Prefix()
         {
             // When the gate says no, none of the ticks below run this frame.
-            if (!InputGate.ShouldProcessB()) return;
+            if (!InputGate.ShouldProcessWatchers()) return;
             BridgeClient.Pump();
 
             // Keys are tracked and game input flushed only while our UI owns the keyboard.

@@ -32,7 +32,7 @@ namespace ShopUI.Client.Patches
             var kb = Keyboard.current;
             if (kb == null) return;
 
-            if (!InputGate.ShouldProcessA()) return;
+            if (!InputGate.ShouldProcessKeybinds()) return;
 
             // Ignore ALL shortcut keys while the player is typing in any text field.
             if (UiHelpers.AnyTextInputFocused) return;

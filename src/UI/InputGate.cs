@@ -1,6 +1,6 @@
 /*
  * Gates the polled mouse handling so it runs at most once per input update, with two separate
- * entry points: A for the shared watchers and B for an independent latch. Both forward to
+ * entry points: one for the keybinds and one for the per-frame watchers. Both forward to
  * ShouldProcess with a flag that picks the gate. It also offers throttled, de-duplicated logging
  * of the input update counter against Unity's frame count.
  */
@@ -11,34 +11,34 @@ using UnityEngine.InputSystem.LowLevel;
 namespace ShopUI.Client.UI
 {
     /// <summary>
-    /// Once-per-update gate for the polling mouse simulation, using two Input System update counters.
-    /// Count A is shared by the regular watchers; count B is an independent latch.
+    /// Once-per-update gate for the polling mouse simulation, using two Input System update counters,
+    /// one for the keybinds and one for the watchers, so neither gate consumes the other's update.
     /// </summary>
     internal static partial class InputGate
     {
-        private static System.UInt32 _lastUpdateCountA;
-        private static System.UInt32 _lastUpdateCountB;
+        private static uint _lastKeybindUpdateCount;
+        private static uint _lastWatcherUpdateCount;
 
-        private static float _lastTimeA;
+        private static float _lastKeybindTime;
 
-        private static float _lastTimeB;
+        private static float _lastWatcherTime;
 
         private static int _diagTicks;
 
         private static readonly HashSet<string> _seen = new();
 
         /// <summary>
-        /// Shared watcher gate using count A.
+        /// Keybind gate.
         /// </summary>
-        public static bool ShouldProcessA()
+        public static bool ShouldProcessKeybinds()
         {
             return ShouldProcess(false);
         }
 
         /// <summary>
-        /// Independent latch using count B.
+        /// Per-frame watcher gate.
         /// </summary>
-        public static bool ShouldProcessB()
+        public static bool ShouldProcessWatchers()
         {
             return ShouldProcess(true);
         }
@@ -47,19 +47,19 @@ namespace ShopUI.Client.UI
         /// True at most once per input update for the chosen gate. When the counter reads 0, the
         /// frame's unscaled time stands in for it.
         /// </summary>
-        private static bool ShouldProcess(bool useB)
+        private static bool ShouldProcess(bool watchers)
         {
-            System.UInt32 count = Count();
+            uint count = Count();
             if (count == 0)
             {
                 float now = Time.unscaledTime;
-                ref float lastTime = ref useB ? ref _lastTimeB : ref _lastTimeA;
+                ref float lastTime = ref watchers ? ref _lastWatcherTime : ref _lastKeybindTime;
                 if (now == lastTime)
                     return false;
                 lastTime = now;
                 return true;
             }
-            ref System.UInt32 last = ref useB ? ref _lastUpdateCountB : ref _lastUpdateCountA;
+            ref uint last = ref watchers ? ref _lastWatcherUpdateCount : ref _lastKeybindUpdateCount;
             if (count == last)
                 return false;
             last = count;
@@ -69,11 +69,11 @@ namespace ShopUI.Client.UI
         /// <summary>
         /// Current Input System update stamp. Zero means the counter is unavailable this frame.
         /// </summary>
-        private static System.UInt32 Count()
+        private static uint Count()
         {
             // Any exception while reading the counter gives 0, the value that marks the counter as
             // unavailable.
-            try { return UnityEngine.InputSystem.LowLevel.InputState.updateCount; }
+            try { return InputState.updateCount; }
             catch { return 0; }
         }
 
@@ -87,20 +87,20 @@ namespace ShopUI.Client.UI
             // path.
             if (_diagTicks % 120 != 0)
                 return;
-            System.UInt32 uc = 0;
+            uint updateCount = 0;
             // Each read is guarded on its own, so a failing source leaves its value at 0 and the
             // log line is still written.
-            try { uc = UnityEngine.InputSystem.LowLevel.InputState.updateCount; }
+            try { updateCount = InputState.updateCount; }
             catch {}
-            int fc = 0;
+            int frameCount = 0;
             float unscaled = 0f;
             try
             {
-                fc = Time.frameCount;
+                frameCount = Time.frameCount;
                 unscaled = Time.unscaledTime;
             }
             catch {}
-            string key = $"{uc}/{fc}";
+            string key = $"{updateCount}/{frameCount}";
             // The update-count/frame-count pair is the key, and a pair that was already logged is
             // skipped.
             if (!_seen.Add(key))
@@ -110,7 +110,7 @@ namespace ShopUI.Client.UI
             if (_seen.Count > 20)
                 _seen.Clear();
             Plugin.LogInstance.LogInfo(
-                $"[ShopUI] diag: inputUpdateCount={uc}, frameCount={fc}, unscaledTime={unscaled:F3}");
+                $"[ShopUI] diag: inputUpdateCount={updateCount}, frameCount={frameCount}, unscaledTime={unscaled:F3}");
         }
     }
 }

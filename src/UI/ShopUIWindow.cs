@@ -537,10 +537,10 @@ public static class ShopUIWindow
                 continue;
             }
 
-            var cRect = child.GetComponent<RectTransform>();
-            if (cRect != null)
+            var childRect = child.GetComponent<RectTransform>();
+            if (childRect != null)
             {
-                ClickService.Unregister(cRect);
+                ClickService.Unregister(childRect);
             }
 
             // DestroyImmediate rather than Destroy. A deferred destroy would leave the old rows in
@@ -592,8 +592,8 @@ public static class ShopUIWindow
         UiHelpers.ThemedToggle(_roamToggle);
         // The spacer pushes the Place and Despawn buttons to the right end of the row.
         UiHelpers.Spacer(restockRow, "RestockSpacer");
-        var places = UiHelpers.Button(restockRow, "Place", "Разместить здесь", 170, 30);
-        places.OnClick = OnPlaceClicked;
+        var place = UiHelpers.Button(restockRow, "Place", "Разместить здесь", 170, 30);
+        place.OnClick = OnPlaceClicked;
         var despawn = UiHelpers.Button(restockRow, "Despawn", "Убрать из мира", 160, 30);
         UiHelpers.ThemedButton(despawn, () => UiHelpers.AccentDark);
         despawn.OnClick = OnDespawnClicked;

@@ -269,8 +269,8 @@ namespace ShopUI.Client.UI
                 var check = background.Find("Checkmark");
                 if (check != null)
                 {
-                    var image2 = check.GetComponent<Image>();
-                    if (image2 != null) ThemeBinder.Bind(image2, () => UiHelpers.TextPrimary);
+                    var checkImage = check.GetComponent<Image>();
+                    if (checkImage != null) ThemeBinder.Bind(checkImage, () => UiHelpers.TextPrimary);
                 }
             }
             var label = toggle.GameObject.transform.Find("Label");
