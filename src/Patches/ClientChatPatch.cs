@@ -33,10 +33,9 @@ internal static class ClientChatPatch
     {
         _frames++;
         EntityManager em;
-        NativeArray<Entity> entities;
         try
         {
-            var world = ((ComponentSystemBase)__instance).World;
+            var world = __instance.World;
             // When the world is gone, or reading it throws, nothing is touched this frame.
             if (world == null || !world.IsCreated) return;
             em = world.EntityManager;
@@ -47,8 +46,7 @@ internal static class ClientChatPatch
             return;
         }
 
-        var query = __instance._ReceiveChatMessagesQuery;
-        entities = query.ToEntityArray(Allocator.Temp);
+        var entities = __instance._ReceiveChatMessagesQuery.ToEntityArray(Allocator.Temp);
         try
         {
             for (var i = 0; i < entities.Length; i++)

@@ -215,8 +215,7 @@ public static class CatalogService
             // lookup all fall through to the asset name.
             if (_keys != null && _keys.TryGetValue(guid, out var key) && !string.IsNullOrEmpty(key))
             {
-                string value = null;
-                if (Localization.LocalizedStrings.TryGetValue(AssetGuid.FromString(key), out value)
+                if (Localization.LocalizedStrings.TryGetValue(AssetGuid.FromString(key), out var value)
                     && !string.IsNullOrEmpty(value))
                     return value;
             }

@@ -69,9 +69,8 @@ namespace ShopUI.Client.UI
                     string name = (m.Name ?? string.Empty).Trim();
                     if (name.Length == 0) name = "Торговец";
 
-                    Plate plate;
                     // A plate is created the first time a placed merchant with an Id is seen.
-                    if (!_plates.TryGetValue(m.Id, out plate))
+                    if (!_plates.TryGetValue(m.Id, out Plate plate))
                     {
                         plate = Create(m.Id);
                         _plates[m.Id] = plate;

@@ -108,14 +108,14 @@ internal static class SelectList
             // An out-of-range selectedIndex highlights nothing.
             if (index == selectedIndex) UiHelpers.ThemedSelected(button);
             else UiHelpers.ThemedButton(button);
-            button.OnClick = new Action(() =>
+            button.OnClick = () =>
             {
                 // Read the callback before closing, and close before invoking, so the callback can
                 // reopen the pop-up without this click's handler being replaced.
                 Action<int>? callback = _callback;
                 Close();
                 callback?.Invoke(index);
-            });
+            };
         }
     }
 }

@@ -1225,7 +1225,6 @@ public static class ShopUIWindow
     // Only accepts whole numbers in a sane range.
     private static bool TryParseAmount(string? text, out int value)
     {
-        value = 0;
         if (!int.TryParse((text ?? string.Empty).Trim(), out value))
         {
             return false;

@@ -398,7 +398,7 @@ namespace ShopUI.Client.UI
                 // cancelled while its field is still focused, so Cancelled is set before the
                 // deselect fires onEndEdit. Docks close last.
                 if (!WasEscapePressed()) return;
-                ShopUI.Client.Patches.InputSuppressionPatch.SuppressFor(0.35f);
+                InputSuppressionPatch.SuppressFor(0.35f);
                 CancelActiveEdit();
                 ShopUIWindow.CloseDocks();
             }
