@@ -9,6 +9,7 @@ using HarmonyLib;
 using ProjectM;
 using ProjectM.Network;
 using ProjectM.UI;
+using ShopUI.Shared;
 using Unity.Collections;
 using Unity.Entities;
 
@@ -57,7 +58,7 @@ internal static class ClientChatPatch
                 var text = chatMessage.MessageText.Value;
                 if (string.IsNullOrEmpty(text)) continue;
 
-                var marker = text.IndexOf("[[SHOPUI]]", System.StringComparison.Ordinal);
+                var marker = text.IndexOf(Protocol.Marker, System.StringComparison.Ordinal);
                 if (marker < 0)
                 {
                     if (_samples < 3 && Plugin.VerboseDiagnostics)
