@@ -95,15 +95,11 @@ namespace UnityEngine.InputSystem
         public KeyControl vKey => _keys["v"]; public KeyControl wKey => _keys["w"]; public KeyControl xKey => _keys["x"];
         public KeyControl yKey => _keys["y"]; public KeyControl zKey => _keys["z"];
 
-        public KeyControl digit0Key => _keys["digit0"]; public KeyControl digit1Key => _keys["digit1"]; public KeyControl digit3Key => _keys["digit3"];
-        public KeyControl digit5Key => _keys["digit5"]; public KeyControl digit7Key => _keys["digit7"]; public KeyControl digit9Key => _keys["digit9"];
-
-        public KeyControl numpad0Key => _keys["numpad0"]; public KeyControl numpad1Key => _keys["numpad1"]; public KeyControl numpad3Key => _keys["numpad3"];
-        public KeyControl numpad5Key => _keys["numpad5"]; public KeyControl numpad7Key => _keys["numpad7"]; public KeyControl numpad9Key => _keys["numpad9"];
-
-        public KeyControl f2Key => _keys["f2"]; public KeyControl f3Key => _keys["f3"]; public KeyControl f5Key => _keys["f5"];
-        public KeyControl f6Key => _keys["f6"]; public KeyControl f8Key => _keys["f8"]; public KeyControl f9Key => _keys["f9"];
-        public KeyControl f11Key => _keys["f11"]; public KeyControl f12Key => _keys["f12"];
+        public KeyControl digit0Key => _keys["digit0"]; public KeyControl digit1Key => _keys["digit1"];
+        public KeyControl digit5Key => _keys["digit5"]; public KeyControl digit9Key => _keys["digit9"];
+        public KeyControl numpad0Key => _keys["numpad0"]; public KeyControl numpad1Key => _keys["numpad1"];
+        public KeyControl numpad5Key => _keys["numpad5"]; public KeyControl numpad9Key => _keys["numpad9"];
+        public KeyControl f5Key => _keys["f5"]; public KeyControl f9Key => _keys["f9"];
     }
 
     public class Mouse
